@@ -106,7 +106,7 @@ public partial class Default : System.Web.UI.Page
         //Where to upload file.
         string uploadFilePath = _baseDir;
         DateTime currentdate = DateTime.Now;
-        uploadFilePath = uploadFilePath + currentdate.Year + "\\" + currentdate.ToString("MMM", CultureInfo.InvariantCulture).ToUpper() + "\\";
+        uploadFilePath = uploadFilePath + currentdate.Year + Path.DirectorySeparatorChar + currentdate.ToString("MMM", CultureInfo.InvariantCulture).ToUpper() + Path.DirectorySeparatorChar;
 
         string fileName = oFile.PostedFile.FileName;
         fileName = Path.GetFileName(fileName); //IE6 file path issue
