@@ -67,7 +67,7 @@ public class PageTests(Site site) : IClassFixture<Site>
         Assert.Equal(Pdf, File.ReadAllBytes(Path.Combine(folder, reference + "_0.pdf")));
         Assert.Equal(Png, File.ReadAllBytes(Path.Combine(folder, reference + "_1.png")));
 
-        var job = JsonDocument.Parse(Assert.Single(Jobs(), job => job.Contains(reference + ".txt"))).RootElement.GetProperty("Request");
+        var job = JsonDocument.Parse(Assert.Single(Jobs(), text => text.Contains(reference + ".txt"))).RootElement.GetProperty("Request");
         Assert.Equal("100", job.GetProperty("Recipients")[0].GetProperty("Destination").GetString());
         Assert.Equal("Refill, please", job.GetProperty("Tags").GetProperty("Notes").GetString());
         Assert.Equal("pat@example.org", job.GetProperty("Tags").GetProperty("FromName").GetString());
