@@ -84,8 +84,9 @@ public class PageTests(Site site) : IClassFixture<Site>
     public async Task RefusedFilesSendNoJob()
     {
         var jobs = Jobs().Length;
-        var page = await Upload("en-US", ("bad.exe", Pdf), ("big.pdf", new byte[1024001]));
+        var page = await Upload("en-US", ("bad.exe", Pdf), ("big.pdf", new byte[1024001]), ("prescription", Pdf));
         Assert.Contains("'bad.exe' is not an accepted file type.", page);
+        Assert.Contains("'prescription' is not an accepted file type.", page);
         Assert.Contains("'big.pdf' is larger than the size allowed.", page);
 
         page = await Upload("en-US", ("a.pdf", Pdf), ("b.pdf", Pdf), ("c.pdf", Pdf), ("d.pdf", Pdf));
