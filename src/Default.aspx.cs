@@ -205,9 +205,9 @@ public partial class Default : System.Web.UI.Page
                         divForm.Visible = false;
                         divConfirm.Visible = true;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        showErrorDiv("glyphicon-warning-sign", GetGlobalResourceObject("LocalizedText", "ErrGenError").ToString() + "<!--" + ex.ToString() + " -->");
+                        showErrorDiv("glyphicon-warning-sign", GetGlobalResourceObject("LocalizedText", "ErrGenError").ToString());
                     }
                 }
                 else
