@@ -130,7 +130,7 @@ public partial class Default : System.Web.UI.Page
             {
                 safeTrapCounter--;
                 uploadKD = DateTime.UtcNow.Ticks.ToString() + "_1";
-                uploadFile = uploadFilePath + uploadKD + extFile;
+                uploadFile = uploadFilePath + uploadKD + "_0" + extFile;
             }
             if (safeTrapCounter == 0) { showErrorDiv("glyphicon-warning-sign", " " + GetGlobalResourceObject("LocalizedText", "ErrGenUpload").ToString()); }
             else
