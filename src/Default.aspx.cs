@@ -132,7 +132,7 @@ public partial class Default : System.Web.UI.Page
                 uploadKD = DateTime.UtcNow.Ticks.ToString() + "_1";
                 uploadFile = uploadFilePath + uploadKD + "_0" + extFile;
             }
-            if (safeTrapCounter == 0) { showErrorDiv("glyphicon-warning-sign", " " + GetGlobalResourceObject("LocalizedText", "ErrGenUpload").ToString()); }
+            if (File.Exists(uploadFile)) { showErrorDiv("glyphicon-warning-sign", " " + GetGlobalResourceObject("LocalizedText", "ErrGenUpload").ToString()); }
             else
             {
                 //This loop is to test validity of files
