@@ -233,10 +233,10 @@ public partial class Default : System.Web.UI.Page
     {
         using (MultipartFormDataContent form = new MultipartFormDataContent())
         {
-            string log = "RX Upload Tracking Data --- For Internal IT/CIS Use Only\n\r";
-            log = log + "Ref #:  " + refNo + "\n\r";
-            log = log + "----------------------------------\n\r";
-            log = log + ClientHeaders("\n\r");
+            string log = "RX Upload Tracking Data --- For Internal IT/CIS Use Only\r\n";
+            log = log + "Ref #:  " + refNo + "\r\n";
+            log = log + "----------------------------------\r\n";
+            log = log + ClientHeaders("\r\n");
             StringContent content = new StringContent(log);
             content.Headers.Add("Content-Disposition", "form-data; name=\"file\"; filename=\"" + refNo + ".txt\"");
             form.Add(content, "text");
