@@ -85,15 +85,16 @@ public partial class Default : System.Web.UI.Page
         /*************  Load RightFax parameters ******************/
         if (client == null)
         {
-            client = new HttpClient();
-            client.BaseAddress = new Uri(rfBaseURL); // set http api server url
-            client.DefaultRequestHeaders.Accept.Clear();
-            client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json")); //Specify JSON data format
-            client.DefaultRequestHeaders.Add("User-Agent", "ZZ RX Upload");
+            HttpClient newClient = new HttpClient();
+            newClient.BaseAddress = new Uri(rfBaseURL); // set http api server url
+            newClient.DefaultRequestHeaders.Accept.Clear();
+            newClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json")); //Specify JSON data format
+            newClient.DefaultRequestHeaders.Add("User-Agent", "ZZ RX Upload");
 
             //Build the authorization header needed for restful API.
             byte[] authBytes = System.Text.Encoding.ASCII.GetBytes(rfCredentials);
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authBytes));
+            newClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authBytes));
+            client = newClient; // shared only once its headers are set
         }
     }
     protected void btnUpload_Click(object sender, EventArgs e)
