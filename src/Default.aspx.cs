@@ -330,12 +330,12 @@ public partial class Default : System.Web.UI.Page
     protected string ClientHeaders(string delimeter)
     {
         string sReturn = "";
-        NameValueCollection equest = Request.ServerVariables;
+        NameValueCollection serverVariables = Request.ServerVariables;
 
-        for (int i = 0; i < equest.Count; i++)
+        for (int i = 0; i < serverVariables.Count; i++)
         {
-            string sKey = equest.GetKey(i);
-            string sValue = equest.Get(i);
+            string sKey = serverVariables.GetKey(i);
+            string sValue = serverVariables.Get(i);
             if (sKey == "HTTP_COOKIE" || sKey == "HTTP_AUTHORIZATION") { continue; }
             if ((sKey.StartsWith("HTTP_") | sKey.StartsWith("REMOTE_")))
             {
