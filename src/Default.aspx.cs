@@ -71,14 +71,14 @@ public partial class Default : System.Web.UI.Page
         NameValueCollection AppSettings = WebConfigurationManager.AppSettings;
 
         // Load App Config Settings
-        _baseDir = string.IsNullOrEmpty(AppSettings["BaseDir"]) ? "C:\\TEMP\\" : (string)AppSettings["BaseDir"];
-        _fileTypes = string.IsNullOrEmpty(AppSettings["AcceptedFileTypes"]) ? "" : ((string)AppSettings["AcceptedFileTypes"]).ToLower();
-        _dropDir = string.IsNullOrEmpty(AppSettings["MsgDropDir"]) ? (_baseDir + "DROP\\") : (string)AppSettings["MsgDropDir"].ToLower();
+        _baseDir = string.IsNullOrEmpty(AppSettings["BaseDir"]) ? "C:\\TEMP\\" : AppSettings["BaseDir"];
+        _fileTypes = string.IsNullOrEmpty(AppSettings["AcceptedFileTypes"]) ? "" : AppSettings["AcceptedFileTypes"].ToLower();
+        _dropDir = string.IsNullOrEmpty(AppSettings["MsgDropDir"]) ? (_baseDir + "DROP\\") : AppSettings["MsgDropDir"].ToLower();
 
-        string rfBaseURL = string.IsNullOrEmpty(AppSettings["RightFaxAPIBaseURL"]) ? "http://127.0.0.1/RightFax/" : (string)AppSettings["RightFaxAPIBaseURL"];
-        string rfCredentials = string.IsNullOrEmpty(AppSettings["RightFaxSenderCredentials"]) ? "DEFAULT:" : (string)AppSettings["RightFaxSenderCredentials"];
-        _rfCoverTpl = string.IsNullOrEmpty(AppSettings["CoverPageTemplate"]) ? "^000000D.pcl" : (string)AppSettings["CoverPageTemplate"];
-        _rfToFaxNo = string.IsNullOrEmpty(AppSettings["ToFaxNumber"]) ? "100" : (string)AppSettings["ToFaxNumber"];
+        string rfBaseURL = string.IsNullOrEmpty(AppSettings["RightFaxAPIBaseURL"]) ? "http://127.0.0.1/RightFax/" : AppSettings["RightFaxAPIBaseURL"];
+        string rfCredentials = string.IsNullOrEmpty(AppSettings["RightFaxSenderCredentials"]) ? "DEFAULT:" : AppSettings["RightFaxSenderCredentials"];
+        _rfCoverTpl = string.IsNullOrEmpty(AppSettings["CoverPageTemplate"]) ? "^000000D.pcl" : AppSettings["CoverPageTemplate"];
+        _rfToFaxNo = string.IsNullOrEmpty(AppSettings["ToFaxNumber"]) ? "100" : AppSettings["ToFaxNumber"];
         _maxFileSize = string.IsNullOrEmpty(AppSettings["MaxFileSize"]) ? 1024000 : long.Parse(AppSettings["MaxFileSize"]);
         _maxFiles = string.IsNullOrEmpty(AppSettings["MaxFiles"]) ? 1024000 : int.Parse(AppSettings["MaxFiles"]);
 
