@@ -164,9 +164,8 @@ public partial class Default : System.Web.UI.Page
                         SendRequest faxJob = new SendRequest();
 
                         //Fill in Tags.
-                        Tags NewTags = new Tags();
-                        NewTags.Notes = oMsg.Text;  //NOTES tag
-                        Tags thisRFTags = NewTags;
+                        Tags thisRFTags = new Tags();
+                        thisRFTags.Notes = oMsg.Text;  //NOTES tag
 
                         //The FromName tag is a good way to tell where this request originated.
                         thisRFTags.FromName = FromEmail.Text;
