@@ -142,7 +142,7 @@ public partial class Default : System.Web.UI.Page
                     fileName = uploadedFiles[i].FileName;
                     fileName = Path.GetFileName(fileName); //IE6 file path issue
                     extFile = Path.GetExtension(fileName).ToLower();
-                    if (_fileTypes.Split(',').Contains(extFile.Trim("."[0])))
+                    if (_fileTypes.Split(',').Contains(extFile.Trim('.')))
                     {
                         if (uploadedFiles[i].ContentLength > _maxFileSize)
                         {
